@@ -10,8 +10,7 @@ namespace Autodesk.Revit.DB;
 
 public class ElementId(long value)
 {
-    public long Value { get; } = value;
-    public override string ToString() => Value.ToString();
+    public override string ToString() => value.ToString();
 }
 
 public class ElementSet;

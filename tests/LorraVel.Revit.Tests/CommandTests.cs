@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -11,9 +12,9 @@ public class CommandTests
     [Theory]
     [InlineData(typeof(OpenCommand), Links.App)]
     [InlineData(typeof(HelpCommand), Links.Help)]
-    public void Button_OpensItsPageInTheBrowser(System.Type command, string page)
+    public void Button_OpensItsPageInTheBrowser(Type command, string page)
     {
-        Assert.Equal(Result.Succeeded, Desktop.Click((IExternalCommand)System.Activator.CreateInstance(command)!, null));
+        Assert.Equal(Result.Succeeded, Desktop.Click((IExternalCommand)Activator.CreateInstance(command)!, null));
         Assert.Equal(page, Desktop.Opened());
     }
 
