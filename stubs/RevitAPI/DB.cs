@@ -49,15 +49,16 @@ public class Document
     /// <summary>Writes folder/name as a plain IFC (STEP) file whose header names the schema, the title and the options.</summary>
     public bool Export(string folder, string name, IFCExportOptions options)
     {
+        static string Option(string name, object value) => "Option [" + name + ": " + value + "]";
         var asked = new List<string>
         {
             "ViewDefinition [" + options.FileVersion + "]",
-            "Option [ExportBaseQuantities: " + options.ExportBaseQuantities + "]",
-            "Option [WallAndColumnSplitting: " + options.WallAndColumnSplitting + "]",
-            "Option [SpaceBoundaryLevel: " + options.SpaceBoundaryLevel + "]",
+            Option("ExportBaseQuantities", options.ExportBaseQuantities),
+            Option("WallAndColumnSplitting", options.WallAndColumnSplitting),
+            Option("SpaceBoundaryLevel", options.SpaceBoundaryLevel),
         };
-        if (options.FilterViewId != null) asked.Add("Option [FilterViewId: " + options.FilterViewId + "]");
-        asked.AddRange(options.Options.Select(o => "Option [" + o.Key + ": " + o.Value + "]"));
+        if (options.FilterViewId != null) asked.Add(Option("FilterViewId", options.FilterViewId));
+        asked.AddRange(options.Options.Select(o => Option(o.Key, o.Value)));
         var schema = options.FileVersion.ToString().StartsWith("IFC2x3") ? "IFC2X3" : "IFC4";
         File.WriteAllLines(Path.Combine(folder, name), new[]
         {
