@@ -244,7 +244,7 @@ public class SendCommand : IExternalCommand
         catch (Exception ex)
         {
             Browser.Open(Links.App);
-            handoffNote = $"LorraVel is opening in your browser, but the model could not be handed " +
+            handoffNote = "LorraVel is opening in your browser, but the model could not be handed " +
                           $"over automatically ({ex.Message}). In LorraVel, click Import IFC and " +
                           "choose the file below.";
         }
